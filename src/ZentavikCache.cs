@@ -22,6 +22,7 @@ namespace zentavik
                 "EticumСache INIT");
             string pathToTMP = System.IO.Path.GetTempPath() + @"zentavik\" + "zentavikCacheCur1.sqlite";
             this.baseName = pathToTMP;
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetTempPath() + @"zentavik\");
             if (System.IO.File.Exists(pathToTMP))
             {
                 try
