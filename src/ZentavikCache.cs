@@ -186,9 +186,8 @@ namespace zentavik
 
 
         /// <summary>
-        /// The host is hashed as given, with no trim or lowercase. It matches setItem's hostHash
-        /// only when passed in that normalized form. The whole in-memory layer is cleared as well,
-        /// not just this host.
+        /// The host is trimmed and lowercased as in setItem. The whole in-memory layer is cleared as
+        /// well, not just this host.
         /// </summary>
         public bool clearByHost(string host)
         {
@@ -196,7 +195,7 @@ namespace zentavik
                                     "EticumСache clearByHost");
             ZentavikLogger.appINFO.Debug(
                                     host);
-            host = Hash(host);
+            host = Hash(host.Trim().ToLower());
             string sql = "delete from eticumСache WHERE hostHash = @hostHash";
             ZentavikLogger.appINFO.Debug(
                                    sql);

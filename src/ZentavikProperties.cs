@@ -598,7 +598,7 @@ namespace zentavik
 
         public string getСacheTS()
         {
-            if (cacheTS == "1")
+            if (cacheTS != "1")
             {
                 return cacheTS;
             }

@@ -353,10 +353,10 @@ namespace zentavik
             ZentavikLogger.appINFO.Debug(
                                         this.GetType().Name + " serviceStart - " + serviceName);
             System.ServiceProcess.ServiceController service = new System.ServiceProcess.ServiceController(serviceName);
-            ZentavikLogger.appINFO.Debug(
-                                        this.GetType().Name + " Service  Status - " + service.Status.ToString());
             try
             {
+                ZentavikLogger.appINFO.Debug(
+                                        this.GetType().Name + " Service  Status - " + service.Status.ToString());
                 ZentavikLogger.appINFO.Debug(
                                         this.GetType().Name + " try to start");
                 service.Start();
@@ -1055,11 +1055,11 @@ namespace zentavik
                 run = 1;
                 ZentavikLogger.appINFO.Debug(ec);
             }
-            // Drops the last 17 characters of the executable path. Paths of 17 characters or fewer
-            // give null.
-            if (res != "" && res.Length > 17)
+            // Drops the file name zentavikMonitor.exe, the last 19 characters of the executable
+            // path. Paths of 19 characters or fewer give null.
+            if (res != "" && res.Length > 19)
             {
-                res = res.Substring(0, res.Length - 17);
+                res = res.Substring(0, res.Length - 19);
                 return res;
             }
             return null;
