@@ -426,7 +426,7 @@ namespace zentavik
         {
             try
             {
-                var keyName = "Software\\\\Zentavik\\\\v1";
+                var keyName = "Software\\Zentavik\\v1";
                 using (var key = Registry.LocalMachine.OpenSubKey(keyName, true))
                 {
                     key?.DeleteValue("token");
@@ -443,7 +443,7 @@ namespace zentavik
         {
             try
             {
-                var keyName = "Software\\\\Zentavik\\\\v1";
+                var keyName = "Software\\Zentavik\\v1";
                 using (var key = Registry.LocalMachine.OpenSubKey(keyName, true))
                 {
                     key?.DeleteValue("refreshToken");
@@ -460,7 +460,7 @@ namespace zentavik
         {
             try
             {
-                var keyName = "Software\\\\Zentavik\\\\v1";
+                var keyName = "Software\\Zentavik\\v1";
                 using (var key = Registry.LocalMachine.OpenSubKey(keyName, true))
                 {
                     key?.DeleteValue("accessToken");
