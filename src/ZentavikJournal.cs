@@ -50,11 +50,4 @@ namespace zentavik
             return "";
         }
     }
-
-    /// <summary>
-    /// An entry of OnlinePayload.activityLog.
-    /// </summary>
-    public class journalProccess
-    {
-    }
 }

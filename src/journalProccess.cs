@@ -1,0 +1,9 @@
+namespace zentavik
+{
+    /// <summary>
+    /// An entry of OnlinePayload.activityLog.
+    /// </summary>
+    public class journalProccess
+    {
+    }
+}
