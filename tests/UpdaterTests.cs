@@ -10,12 +10,6 @@ namespace ZentavikTests
     public class UpdaterTests
     {
         [Fact]
-        public void ServiceStartReturnsTwoWhenTheStatusCannotBeRead()
-        {
-            Assert.Equal(2, ZentavikUpdater.Instance.serviceStart("ZentavikUpdateService"));
-        }
-
-        [Fact]
         public void MonitorPathIsTheFolderOfTheRunningMonitor()
         {
             int run;
@@ -45,6 +39,7 @@ namespace ZentavikTests
             Assert.False(updater.isServiceRunning("ZentavikUpdateService"));
             Assert.Null(ZentavikUpdater.getPathOfService("ZentavikUpdateService"));
             Assert.False(updater.serviceStop("ZentavikUpdateService"));
+            Assert.Equal(2, updater.serviceStart("ZentavikUpdateService"));
         }
 
         [Fact]
