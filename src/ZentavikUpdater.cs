@@ -757,8 +757,8 @@ namespace zentavik
 
         /// <summary>
         /// Installs the bundled driver as "nx". If that name is taken by a foreign file or the copy
-        /// fails, it tries nx064 through nx093 (30 names) and records the first that works as the
-        /// current driver name.
+        /// fails, it tries nx064 through nx093 (30 names). The name that works is recorded as the
+        /// current driver name and gives true.
         /// </summary>
         public bool renewDriver()
         {
@@ -783,6 +783,11 @@ namespace zentavik
                     }
 
                 }
+            }
+            else
+            {
+                ZentavikProperties.Instance.setDriverName("nx");
+                return true;
             }
 
             return false;

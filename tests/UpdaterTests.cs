@@ -63,16 +63,17 @@ namespace ZentavikTests
         public void RenewDriverInstallsNxOrTheFirstFreeName()
         {
             string drivers = Windir.Create();
-            ZentavikUpdater.Instance.renewDriver();
-            Assert.True(File.Exists(Path.Combine(drivers, "nx.sys")));
-
-            drivers = Windir.Create();
             File.WriteAllText(Path.Combine(drivers, "nx.sys"), "foreign");
             try
             {
-                ZentavikUpdater.Instance.renewDriver();
+                Assert.True(ZentavikUpdater.Instance.renewDriver());
                 Assert.True(File.Exists(Path.Combine(drivers, "nx064.sys")));
                 Assert.Equal("nx064", ZentavikProperties.Instance.getDriverName());
+
+                drivers = Windir.Create();
+                Assert.True(ZentavikUpdater.Instance.renewDriver());
+                Assert.True(File.Exists(Path.Combine(drivers, "nx.sys")));
+                Assert.Equal("nx", ZentavikProperties.Instance.getDriverName());
             }
             finally
             {
