@@ -673,7 +673,7 @@ namespace zentavik
 
         public string loadProfile()
         {
-            var ecnData = (byte[]) Registry.LocalMachine.OpenSubKey("Software\\Zentavik\\v1").GetValue("data");
+            var ecnData = (byte[]) Registry.LocalMachine.OpenSubKey("Software\\Zentavik\\v1")?.GetValue("data");
             var deData = "";
 
             try

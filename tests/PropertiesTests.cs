@@ -36,6 +36,8 @@ namespace ZentavikTests
         public void ProfileIsStoredEncryptedAndLoadedBack()
         {
             var properties = ZentavikProperties.Instance;
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\Zentavik", false);
+            Assert.Equal("", properties.loadProfile());
             Assert.True(properties.saveCurrentProfile("{\"age\":12}"));
             Assert.NotEqual(Encoding.UTF8.GetBytes("{\"age\":12}"), (byte[])Registry.LocalMachine.OpenSubKey(@"Software\Zentavik\v1").GetValue("data"));
             Assert.Equal("{\"age\":12}", properties.loadProfile());
