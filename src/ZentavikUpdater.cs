@@ -57,7 +57,7 @@ namespace zentavik
         /// <summary>
         /// Installs update.data into ZentavikUpdateService's folder. Returns true when there is no
         /// package at all or when the files were swapped. Returns false when the hash does not
-        /// match, the package cannot be extracted or the service is not installed.
+        /// match, the package cannot be extracted or the service is not installed or does not stop.
         /// </summary>
         public bool checkUpdateUpdater()
         {
@@ -213,6 +213,13 @@ namespace zentavik
                         serviceStoped = false;
                     }
                 }
+
+                    // A service that did not stop keeps its files and the backup; nothing is
+                    // installed.
+                    if (serviceStoped)
+                    {
+                        return false;
+                    }
 
 
 
