@@ -232,6 +232,7 @@ namespace zentavik
                     monitorPath = monitorPath + "zentavikMonitor.exe";
                     appInfo.Add("monitorPath", monitorPath);
                     appInfo.Add("monitorRun", mRun.ToString());
+                    monitorStatus = mRun.ToString();
                     appInfo.Add("monitorVersion", ZentavikUpdater.getVersionByPath(monitorPath).ToString());
                 }
                 else
@@ -366,7 +367,7 @@ namespace zentavik
         public long getTimeOutCache(string type)
         {
             var cl = (long)10000;
-            var param = ConfigurationManager.AppSettings[type];
+            var param = ConfigurationManager.AppSettings[type] ?? cl.ToString();
             if (param != "")
             {
                 cl = Convert.ToInt64(param);
@@ -379,7 +380,7 @@ namespace zentavik
         {
             ZentavikLogger.appINFO.Debug("ZentavikProperties getDBCacheExp");
             var r = (long) 100000; //Дефолтное значение
-            var param = ConfigurationManager.AppSettings["dbcacheexp"];
+            var param = ConfigurationManager.AppSettings["dbcacheexp"] ?? r.ToString();
             if (param != "")
             {
                 var cc = Convert.ToInt64(param);
@@ -441,6 +442,7 @@ namespace zentavik
 
         public string delRefreshToken()
         {
+            refreshToken = "";
             try
             {
                 var keyName = "Software\\Zentavik\\v1";
@@ -458,6 +460,7 @@ namespace zentavik
 
         public string delAccessToken()
         {
+            accessToken = "";
             try
             {
                 var keyName = "Software\\Zentavik\\v1";
