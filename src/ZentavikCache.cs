@@ -129,6 +129,7 @@ namespace zentavik
 
                 ZentavikLogger.appINFO.Error("insert ExecuteNonQuery" + ex);
             }
+            command.Dispose();
 
 
             return true;
@@ -180,6 +181,7 @@ namespace zentavik
             {
                 ZentavikLogger.appINFO.Info("clearCache ExecuteNonQuery" + ex);
             }
+            command.Dispose();
             return true;
         }
 
@@ -213,6 +215,7 @@ namespace zentavik
             {
                 ZentavikLogger.appINFO.Debug("clearCache ExecuteNonQuery " + ex);
             }
+            command.Dispose();
             ZentavikLogger.appINFO.Debug("clearCache del  " + dd);
             return true;
         }
@@ -269,6 +272,7 @@ namespace zentavik
 
 
                 reader.Close();
+                command.Dispose();
                 ZentavikLogger.appINFO.Debug(
                                   "getItem cache " + res);
                 return res;
@@ -277,6 +281,7 @@ namespace zentavik
             {
                 reader.Close();
             }
+            command.Dispose();
             return "";
         }
 
