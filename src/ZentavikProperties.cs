@@ -21,7 +21,7 @@ namespace zentavik
         private AesManaged zentavikAes = new AesManaged();
         private byte[] zentavikIV = Encoding.UTF8.GetBytes("IV_PLACEHOLDER__");
         private byte[] zentavikKey = Encoding.UTF8.GetBytes("KEY_PLACEHOLDER_");
-        public JArray ageСlasses;
+        public JArray ageClasses;
         public string blockPageHTML = "";
         public JArray blocks;
         private int baseurlIndex;
@@ -599,7 +599,7 @@ namespace zentavik
             }
         }
 
-        public string getСacheTS()
+        public string getCacheTS()
         {
             if (cacheTS != "1")
             {
@@ -639,7 +639,7 @@ namespace zentavik
             return true;
         }
 
-        public bool setСacheTS(string cacheTSString)
+        public bool setCacheTS(string cacheTSString)
         {
             cacheTS = cacheTSString;
             var sK = Registry.LocalMachine.OpenSubKey("Software", true);

@@ -14,10 +14,10 @@ namespace ZentavikTests
         public void StoredCacheTimestampIsReadBackAfterARestart()
         {
             var properties = ZentavikProperties.Instance;
-            properties.setСacheTS("42");
+            properties.setCacheTS("42");
             // A new process starts with the field's default.
             typeof(ZentavikProperties).GetField("cacheTS", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(properties, "1");
-            Assert.Equal("42", properties.getСacheTS());
+            Assert.Equal("42", properties.getCacheTS());
         }
 
         [Fact]
