@@ -201,14 +201,14 @@ namespace zentavik
             string sql = "delete from eticumСache WHERE hostHash = @hostHash";
             ZentavikLogger.appINFO.Debug(
                                    sql);
-            int dd = 0;
+            int deletedRows = 0;
             System.Data.SQLite.SQLiteCommand command = new System.Data.SQLite.SQLiteCommand(sql, this.m_dbConnection);
             command.Parameters.AddWithValue("hostHash", host);
 
             cacheDict.Clear();
             try
             {
-                dd = command.ExecuteNonQuery();
+                deletedRows = command.ExecuteNonQuery();
 
             }
             catch (System.Exception ex)
@@ -216,7 +216,7 @@ namespace zentavik
                 ZentavikLogger.appINFO.Debug("clearCache ExecuteNonQuery " + ex);
             }
             command.Dispose();
-            ZentavikLogger.appINFO.Debug("clearCache del  " + dd);
+            ZentavikLogger.appINFO.Debug("clearCache del  " + deletedRows);
             return true;
         }
 

@@ -325,9 +325,9 @@ namespace zentavik
             return driverName;
         }
 
-        public void setDriverName(string newDriverMame)
+        public void setDriverName(string newDriverName)
         {
-            driverName = newDriverMame;
+            driverName = newDriverName;
         }
 
         public string getCategoryById(int id)
@@ -676,19 +676,19 @@ namespace zentavik
 
         public string loadProfile()
         {
-            var ecnData = (byte[]) Registry.LocalMachine.OpenSubKey("Software\\Zentavik\\v1")?.GetValue("data");
-            var deData = "";
+            var encryptedData = (byte[]) Registry.LocalMachine.OpenSubKey("Software\\Zentavik\\v1")?.GetValue("data");
+            var decryptedData = "";
 
             try
             {
-                deData = DecryptStringFromBytes_Aes(ecnData, zentavikKey, zentavikIV);
+                decryptedData = DecryptStringFromBytes_Aes(encryptedData, zentavikKey, zentavikIV);
             }
             catch (Exception e)
             {
                 ZentavikLogger.appINFO.Error(e);
             }
 
-            return deData;
+            return decryptedData;
         }
 
         public bool setRefreshToken(string token)

@@ -185,15 +185,15 @@ namespace zentavik
                         return false;
                     }
 
-                    // This flag starts as "still running" and becomes false only once the service
-                    // is confirmed stopped. Files are replaced only when it is false.
-                    bool serviceStoped = true;
+                    // This flag starts as true and becomes false only once the service is
+                    // confirmed stopped. Files are replaced only when it is false.
+                    bool serviceRunning = true;
                     
                     if (isServiceInstalled("ZentavikUpdateService"))
                     {
                        // A service in any state other than Stopped counts as running and must be
                        // stopped first.
-                       serviceStoped= isServiceRunning("ZentavikUpdateService");
+                       serviceRunning= isServiceRunning("ZentavikUpdateService");
 
                     }
                     else
@@ -205,18 +205,18 @@ namespace zentavik
                    
                     
                     
-                    if (serviceStoped)
+                    if (serviceRunning)
                 {
                     // serviceStop returns true only after the service reports Stopped.
                     if (serviceStop("ZentavikUpdateService"))
                     {
-                        serviceStoped = false;
+                        serviceRunning = false;
                     }
                 }
 
                     // A service that did not stop keeps its files and the backup; nothing is
                     // installed.
-                    if (serviceStoped)
+                    if (serviceRunning)
                     {
                         return false;
                     }
@@ -244,7 +244,7 @@ namespace zentavik
 
 
 
-                    if (!serviceStoped)
+                    if (!serviceRunning)
                     {
 
                         // Moving, rather than copying, leaves the service folder empty for the new
@@ -554,12 +554,12 @@ namespace zentavik
         /// </summary>
         public string getDriverSystemPath(string driverName)
         {
-            string slash = @"\Sysnative";
+            string systemFolder = @"\Sysnative";
             if (ZentavikProperties.Instance.getOsBits() == "i")
             {
-                slash = @"\System32";
+                systemFolder = @"\System32";
             }
-            return System.Environment.GetEnvironmentVariable("windir") + slash + @"\drivers\" + driverName + ".sys";
+            return System.Environment.GetEnvironmentVariable("windir") + systemFolder + @"\drivers\" + driverName + ".sys";
         }
         /// <summary>
         /// True when the bundled driver has a higher file version than the installed one, or when
@@ -570,12 +570,12 @@ namespace zentavik
 
 
 
-            string driverVersionInZentavik = getZentavikDriverPath();
-            System.Version verTMP;
+            string driverFromZentavikPath = getZentavikDriverPath();
+            System.Version versionInZentavik;
             try
             {
                 // getVersionByPath catches its own errors and returns null instead of throwing.
-                verTMP = getVersionByPath(driverVersionInZentavik);
+                versionInZentavik = getVersionByPath(driverFromZentavikPath);
             }
             catch
             {
@@ -585,11 +585,11 @@ namespace zentavik
 
             }
 
-            string driverVersionInSys = getDriverSystemPath(ZentavikProperties.Instance.getDriverName());
-            System.Version verTMP1 = null;
+            string driverInSysPath = getDriverSystemPath(ZentavikProperties.Instance.getDriverName());
+            System.Version versionInSys = null;
             try
             {
-                verTMP1 = getVersionByPath(driverVersionInSys);
+                versionInSys = getVersionByPath(driverInSysPath);
             }
             catch
             {
@@ -602,7 +602,7 @@ namespace zentavik
             try
             {
                 // A missing or unreadable installed version counts as needing an update.
-                if (verTMP1 == null || verTMP > verTMP1)
+                if (versionInSys == null || versionInZentavik > versionInSys)
                 {
                     ZentavikLogger.appINFO.Debug(
                         " checkUpdateDriver Update");
@@ -636,9 +636,9 @@ namespace zentavik
                                                             "l/" + System.Reflection.Assembly.GetExecutingAssembly().Location +
                                                             "p/" + ZentavikProperties.Instance.getOsBits() + ZentavikProperties.Instance.getOsVersion());
             string driverFromZentavikPath = getZentavikDriverPath();
-            string driverVersionInSys = getDriverSystemPath(ZentavikProperties.Instance.getDriverName());
+            string driverInSysPath = getDriverSystemPath(ZentavikProperties.Instance.getDriverName());
             ZentavikLogger.appINFO.Debug(
-                                    this.GetType().Name + " driverPath " + driverFromZentavikPath + " - " + driverVersionInSys);
+                                    this.GetType().Name + " driverPath " + driverFromZentavikPath + " - " + driverInSysPath);
 
             if (System.IO.File.Exists(driverFromZentavikPath))
             {
@@ -646,7 +646,7 @@ namespace zentavik
                 try {
                     ZentavikLogger.appINFO.Debug(
                                     this.GetType().Name + " Driver Exists ");
-                    System.IO.File.Copy(driverFromZentavikPath, driverVersionInSys);
+                    System.IO.File.Copy(driverFromZentavikPath, driverInSysPath);
                     return true;
                 } catch (System.Exception ex)
                 {
@@ -668,12 +668,12 @@ namespace zentavik
         {
             ZentavikLogger.appINFO.Debug(
                                     this.GetType().Name + "  reestablishUpdater run");
-            string upadterWorkingDir = getPathOfService("ZentavikUpdateService");
+            string updaterWorkingDir = getPathOfService("ZentavikUpdateService");
             ZentavikLogger.appINFO.Debug(
-                                    this.GetType().Name + " appPath " + upadterWorkingDir);
-            upadterWorkingDir = System.IO.Path.GetDirectoryName(upadterWorkingDir);
-            string backUpPath = System.IO.Path.Combine( upadterWorkingDir,"backUp")+ System.IO.Path.DirectorySeparatorChar;
-            upadterWorkingDir = upadterWorkingDir + System.IO.Path.DirectorySeparatorChar;
+                                    this.GetType().Name + " appPath " + updaterWorkingDir);
+            updaterWorkingDir = System.IO.Path.GetDirectoryName(updaterWorkingDir);
+            string backUpPath = System.IO.Path.Combine( updaterWorkingDir,"backUp")+ System.IO.Path.DirectorySeparatorChar;
+            updaterWorkingDir = updaterWorkingDir + System.IO.Path.DirectorySeparatorChar;
 
             ZentavikLogger.appINFO.Debug(
                                     this.GetType().Name + " backUpPath " + backUpPath);
@@ -682,12 +682,12 @@ namespace zentavik
             if (System.IO.Directory.Exists(backUpPath) && System.IO.File.Exists(backUpPath + @"\ZentavikUpdate.exe"))
             {
 
-                bool serviceStoped = true;
+                bool serviceRunning = true;
                 bool zentavikServiceInstalled = false;
                 zentavikServiceInstalled = isServiceInstalled("ZentavikUpdateService");
                 if (zentavikServiceInstalled)
                 {
-                    serviceStoped = isServiceRunning("ZentavikUpdateService");
+                    serviceRunning = isServiceRunning("ZentavikUpdateService");
 
                 }
                 else
@@ -699,21 +699,21 @@ namespace zentavik
                 ZentavikLogger.appINFO.Debug(
                                     this.GetType().Name + "zentavikServiceInstalled  --- " + zentavikServiceInstalled.ToString());
                 ZentavikLogger.appINFO.Debug(
-                                    this.GetType().Name + "zentavikUpdateStopped  --- " + serviceStoped.ToString());
-                if (serviceStoped)
+                                    this.GetType().Name + "zentavikUpdateStopped  --- " + serviceRunning.ToString());
+                if (serviceRunning)
                 {
                     if (serviceStop("ZentavikUpdateService"))
                     {
-                        serviceStoped = false;
+                        serviceRunning = false;
                     }
                 }
 
-                if (!serviceStoped)
+                if (!serviceRunning)
                 {
                     // Files in the service folder are deleted rather than moved, so the backup
                     // stays intact for a later retry. Subfolders, including backUp, are not
                     // touched.
-                    string[] files = System.IO.Directory.GetFiles(upadterWorkingDir, "*");
+                    string[] files = System.IO.Directory.GetFiles(updaterWorkingDir, "*");
                     ZentavikLogger.appINFO.Debug(
                                 "Zentavik Move ");
 
@@ -730,17 +730,17 @@ namespace zentavik
                         }
                     }
                     ZentavikLogger.appINFO.Debug(
-                                this.GetType().Name + " Copy new version - " + getZentavikUpdaterPath() + " - " + upadterWorkingDir + @"ZentavikUpdate.exe");
-                    string[] files1 = System.IO.Directory.GetFiles(
+                                this.GetType().Name + " Copy new version - " + getZentavikUpdaterPath() + " - " + updaterWorkingDir + @"ZentavikUpdate.exe");
+                    string[] filesBackUp = System.IO.Directory.GetFiles(
                         string.Concat(backUpPath), "*");
                     ZentavikLogger.appINFO.Info(
                         "Zentavik Copy ");
-                    foreach (string file in files1)
+                    foreach (string file in filesBackUp)
                     {
                         string fileName = System.IO.Path.GetFileName(file);
                         try
                         {
-                            System.IO.File.Copy(file, upadterWorkingDir + fileName);
+                            System.IO.File.Copy(file, updaterWorkingDir + fileName);
                         }
                         catch (System.Exception ex)
                         {
@@ -1043,12 +1043,12 @@ namespace zentavik
             {
                 // Indexing [0] throws when no such process exists; that case is handled by the
                 // catch.
-                string path1 = (System.Diagnostics.Process.GetProcessesByName("zentavikMonitor")[0].MainModule.FileName);
+                string monitorFilePath = (System.Diagnostics.Process.GetProcessesByName("zentavikMonitor")[0].MainModule.FileName);
                 ZentavikLogger.appINFO.Info("path1");
-                ZentavikLogger.appINFO.Info(path1);
+                ZentavikLogger.appINFO.Info(monitorFilePath);
 
 
-                res = path1;
+                res = monitorFilePath;
 
                 if (System.Diagnostics.Process.GetProcessesByName("zentavikMonitor").Length == 0)
                 {
