@@ -157,7 +157,6 @@ namespace zentavik
             ZentavikLogger.appINFO.Debug(
                                     "EticumСache clearCacheDB");
 
-            DateTime tnow = DateTime.Now;
             long tnowts = (long)(System.DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
             long tfinal = 0;
             long dbCacheExp = ZentavikProperties.Instance.getDBCacheExp();
@@ -240,7 +239,6 @@ namespace zentavik
             }
 
 
-            double timestamp = (System.DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
             url = url.Trim();
             url = url.ToLower();
 

@@ -366,7 +366,7 @@ namespace zentavik
 
         public long getTimeOutCache(string type)
         {
-            var cl = (long)10000;
+            long cl = 10000;
             var param = ConfigurationManager.AppSettings[type] ?? cl.ToString();
             if (param != "")
             {
@@ -379,7 +379,7 @@ namespace zentavik
         public long getDBCacheExp()
         {
             ZentavikLogger.appINFO.Debug("ZentavikProperties getDBCacheExp");
-            var r = (long) 100000; //Дефолтное значение
+            long r = 100000; //Дефолтное значение
             var param = ConfigurationManager.AppSettings["dbcacheexp"] ?? r.ToString();
             if (param != "")
             {
@@ -662,7 +662,6 @@ namespace zentavik
             try
             {
                 var encrypted = EncryptStringToBytes_Aes(profile, zentavikKey, zentavikIV);
-                var roundtrip = Encoding.UTF8.GetString(encrypted, 0, encrypted.Length);
                 sK.SetValue("data", encrypted, RegistryValueKind.Binary);
             }
             catch (Exception e)

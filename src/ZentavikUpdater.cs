@@ -157,7 +157,7 @@ namespace zentavik
                         }
 
                         ZentavikLogger.appINFO.Debug(
-                            "Clear " + updatePath.ToString());
+                            "Clear " + updatePath);
 
                     }
                     else
@@ -268,7 +268,7 @@ namespace zentavik
                         ZentavikLogger.appINFO.Debug(
                                     this.GetType().Name + " Copy new version - " + getZentavikUpdaterPath() + " - " + servicePath + @"ZentavikUpdate.exe");
                         string[] filesUpdate = System.IO.Directory.GetFiles(
-                            string.Concat(updatePath), "*");
+                            updatePath, "*");
                         ZentavikLogger.appINFO.Info(
                             "Zentavik Copy ");
                         foreach (string file in filesUpdate)
@@ -719,7 +719,6 @@ namespace zentavik
 
                     foreach (string file in files)
                     {
-                        string fileName = System.IO.Path.GetFileName(file);
                         try
                         {
                             System.IO.File.Delete(file);
@@ -732,7 +731,7 @@ namespace zentavik
                     ZentavikLogger.appINFO.Debug(
                                 this.GetType().Name + " Copy new version - " + getZentavikUpdaterPath() + " - " + updaterWorkingDir + @"ZentavikUpdate.exe");
                     string[] filesBackUp = System.IO.Directory.GetFiles(
-                        string.Concat(backUpPath), "*");
+                        backUpPath, "*");
                     ZentavikLogger.appINFO.Info(
                         "Zentavik Copy ");
                     foreach (string file in filesBackUp)
@@ -886,8 +885,6 @@ namespace zentavik
 
         public static System.Collections.Generic.Dictionary<string, string> getDriverInfo(string driverName)
         {
-            System.Collections.Generic.Dictionary<string, string> result =
-                new System.Collections.Generic.Dictionary<string, string>();
             string driverPath = Instance.getDriverSystemPath(driverName);
             return getDriverInfoByPath(driverPath);
         }
